@@ -8,7 +8,7 @@ namespace DisplayStateGUI
 {
     public class DisplayWindow : Form
     {
-        private const string keyRoot = @"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\Graphics\";
+        private const string keyRoot = @"SOFTWARE\Obrotro\Graphics\";
         private Font _textFont;
         private System.ComponentModel.IContainer components = null;
         private bool _resizeText = true;
@@ -67,7 +67,11 @@ namespace DisplayStateGUI
 
                     // Get the display state using the session ID
                     string keyPath = keyRoot + sessionID;
-                    int state = (int)Registry.GetValue(keyPath, "DisplayState", -1);
+                    int state;
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath))
+                    {
+                        state = (int)key.GetValue("DisplayState", -1);
+                    }
                     if (Enum.IsDefined(typeof(CgfxState), state))
                     {
                         CgfxState cgfxState = (CgfxState)state;
