@@ -129,9 +129,14 @@ namespace DisplayStateGUI
                 // Store the font as a class variable to be used in the drawing below...
                 while ((currentSize.Width <= maximumSize.Width) && (currentSize.Height <= maximumSize.Height))
                 {
+                    _textFont?.Dispose();
                     _textFont = new Font(this.Font.Name, increment++);
                     currentSize = TextRenderer.MeasureText(_displayMode, _textFont, maximumSize);
                 }
+
+                // The last size no longer fits: step back to the one before it.
+                _textFont.Dispose();
+                _textFont = new Font(this.Font.Name, increment - 2);
                 _resizeText = false;
             }
 
@@ -144,6 +149,13 @@ namespace DisplayStateGUI
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+
+            // The timer and the font are not in components: release them here.
+            if (disposing)
+            {
+                _timer.Dispose();
+                _textFont?.Dispose();
             }
             base.Dispose(disposing);
         }
