@@ -124,19 +124,19 @@ namespace DisplayStateGUI
                 // Set the maximum size for the text.
                 Size maximumSize = new Size(this.Width - 20, this.Height - 30);
                 Size currentSize = new Size(0, 0);
-                float increment = 5;
+                float fontSize = 5;
 
                 // Store the font as a class variable to be used in the drawing below...
                 while ((currentSize.Width <= maximumSize.Width) && (currentSize.Height <= maximumSize.Height))
                 {
                     _textFont?.Dispose();
-                    _textFont = new Font(this.Font.Name, increment++);
+                    _textFont = new Font(this.Font.Name, fontSize++);
                     currentSize = TextRenderer.MeasureText(_displayMode, _textFont, maximumSize);
                 }
 
                 // The last size no longer fits: step back to the one before it.
                 _textFont.Dispose();
-                _textFont = new Font(this.Font.Name, increment - 2);
+                _textFont = new Font(this.Font.Name, fontSize - 2);
                 _resizeText = false;
             }
 
